@@ -1,0 +1,11 @@
+namespace ConsoleApp1;
+
+public static class NotificationService
+{
+    /// <summary>
+    /// Does nothing; Main calls it during startup.
+    /// </summary>
+    public static void Initialize()
+    {
+    }
+}
