@@ -17,6 +17,7 @@ public class SystemTrayService : IDisposable
     private ContextMenuStrip? _contextMenu;
     private bool _disposed;
     private int _cardCount;
+    private SynchronizationContext? _uiContext;
     /// <summary>
     /// Captured at construction and shown as the start time in the statistics.
     /// </summary>
@@ -108,6 +109,7 @@ public class SystemTrayService : IDisposable
         {
             ShowNotification("NFC Reader", "Service is running in background");
         };
+        _uiContext = SynchronizationContext.Current;
     }
 
     public static bool IsAutoStartEnabled()
@@ -148,6 +150,13 @@ public class SystemTrayService : IDisposable
 
     public void ShowNotification(string title, string message, ToolTipIcon icon = ToolTipIcon.Info)
     {
+        // The reader thread's balloons are handed to the tray's thread: under Mono a balloon made
+        // on a thread with no message loop is never drawn.
+        if (_uiContext != null && SynchronizationContext.Current != _uiContext)
+        {
+            _uiContext.Post(_ => ShowNotification(title, message, icon), null);
+            return;
+        }
         // Calls before Initialize, or while the icon is hidden, do nothing.
         if (_notifyIcon != null && _notifyIcon.Visible)
         {
