@@ -196,6 +196,7 @@ class Program
                             {
                                 string uidString = BitConverter.ToString(uid).Replace("-", "");
                                 _logger.Information("Card detected: UID={UID}, Type={CardType}", uidString, cardType);
+                                _trayService?.IncrementCardCount();
 
                                 // Run clipboard operations on STA thread
                                 Thread clipboardThread = new(() =>
@@ -238,6 +239,7 @@ class Program
                         {
                             _logger.Information("Card detected: UID={UID}, Type={CardType}, Length={Length}B",
                                 uidString, cardType, uid.Length);
+                            _trayService?.IncrementCardCount();
 
                             // Run clipboard operations on STA thread
                             Thread clipboardThread = new(() =>

@@ -10,7 +10,7 @@ namespace NFCReaderService.Tests;
 public class CardScanTest
 {
     [Fact]
-    public void CardPutOnTheReaderIsLoggedAndCopiedToTheClipboard()
+    public void CardPutOnTheReaderIsLoggedCopiedAndPasted()
     {
         string dataHome = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
         ProcessStartInfo start = new("mono", Path.Combine(AppContext.BaseDirectory, "NFCReaderService.exe")) { UseShellExecute = false };
@@ -25,7 +25,8 @@ public class CardScanTest
             card = Process.Start("python3", $"\"{RepoRoot()}/stubs/card.py\" 04A1B2C3D4E5F6");
 
             WaitForLog(dataHome, "Card detected: UID=04A1B2C3D4E5F6, Type=NTAG");
-            WaitForLog(dataHome, "Clipboard set: 04A1B2C3D4E5F6");
+            string log = WaitForLog(dataHome, "Ctrl+V sent via SendInput");
+            Assert.DoesNotContain("SendInput sent", log);
             Process xclip = Process.Start(new ProcessStartInfo("xclip", "-o -selection clipboard") { UseShellExecute = false, RedirectStandardOutput = true })!;
             Assert.Equal("04A1B2C3D4E5F6", xclip.StandardOutput.ReadToEnd());
         }
