@@ -294,10 +294,11 @@ namespace PCSC.Monitoring
                             continue;
                         }
                         states[i].CurrentState = states[i].EventState;
-                        StatusChanged?.Invoke(this, new StatusChangeEventArgs(readerNames[i], (SCRState)(after & 0xFFFF)));
+                        StatusChangeEventArgs args = new(readerNames[i], (SCRState)(after & 0xFFFF));
+                        StatusChanged?.Invoke(this, args);
                         if ((after & Native.StatePresent) != 0 && (before & Native.StatePresent) == 0)
                         {
-                            CardInserted?.Invoke(this, new StatusChangeEventArgs(readerNames[i], (SCRState)(after & 0xFFFF)));
+                            CardInserted?.Invoke(this, args);
                         }
                     }
                 }
